@@ -1,0 +1,7 @@
+namespace DralaRex.SequenceNumberManager
+{
+    public interface IGenerateSequenceNumber
+    {
+        int GenerateSequenceNumber(int storeID);
+    }
+}
