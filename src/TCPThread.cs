@@ -34,6 +34,7 @@ namespace DralaRex.ServerManager
         {
             _socket = socket;
             _processesPackage = processesPackage;
+            _processesPackage.ShowInfo += new ProcessesPackage.OnShowInfo(_processesPackage_ShowInfo);
 
             _timer = new System.Timers.Timer();
             _timer.Interval = AutoClosedTime;
