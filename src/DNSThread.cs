@@ -50,6 +50,7 @@ namespace DralaRex.ServerManager
                 // minute.
                 if (!tcpClient.Open())
                 {
+                    tcpClient.Close();
                     Thread.Sleep(60 * 1000);
                     continue;
                 }
@@ -125,6 +126,7 @@ namespace DralaRex.ServerManager
                     }
                 }
 
+                tcpClient.Close();
                 Thread.Sleep(60 * 1000);
             }
         }

@@ -160,6 +160,8 @@ namespace DralaRex.Server.Tests
                     }
                     connection.Send(reply);
                 }
+                // The pass ends by closing its connection.
+                Assert.Equal(0, connection.Receive(new byte[6]));
             }
             lookupService.Stop();
 
