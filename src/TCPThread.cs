@@ -155,9 +155,9 @@ namespace DralaRex.ServerManager
                     }
                     else
                     {
-                        // A zero-length read on TCP means the peer has closed; the short sleep
-                        // keeps the loop from spinning until Connected updates.
-                        Thread.Sleep(10);
+                        // A zero-length read on TCP means the peer has closed, and Connected does
+                        // not turn false for it, so the loop ends here.
+                        break;
                     }
                     receiveLen = 0;
                 }

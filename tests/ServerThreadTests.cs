@@ -118,6 +118,9 @@ namespace DralaRex.Server.Tests
                     stream.Write(BitConverter.GetBytes(scaleIDs[i]), 0, 2);
                     AssertReply(scaleIDs[i], sequenceNumbers[i], reply, stream.Read(reply, 0, reply.Length));
                 }
+                // Once the scale closes its side, TCPThread closes the connection too.
+                client.Client.Shutdown(SocketShutdown.Send);
+                Assert.Equal(0, stream.Read(reply, 0, reply.Length));
             }
             Assert.Equal(new[] { "Scale 3 gets sequence number 1", "Scale 1 gets sequence number 1", "Scale 3 gets sequence number 2" }, _shown);
         }
