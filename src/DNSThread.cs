@@ -84,8 +84,8 @@ namespace DralaRex.ServerManager
 
                             int clientID = 0;
                             int.TryParse(ApplicationSettings.Instance.AppSettings.DNSClientID, out clientID);
-                            BitConverter.GetBytes(clientID).CopyTo(ba, (int)0);
-                            BitConverter.GetBytes(Convert.ToInt16(row["ScaleID"].ToString())).CopyTo(ba, (int)4);
+                            BitConverter.GetBytes(clientID).CopyTo(ba, 0);
+                            BitConverter.GetBytes(Convert.ToInt16(row["ScaleID"].ToString())).CopyTo(ba, 4);
 
                             if (!tcpClient.SendData(ba, 6))
                                 continue;
@@ -110,7 +110,7 @@ namespace DralaRex.ServerManager
                             // The reply layout read here puts the scale ID at offset 6 and a
                             // null-padded 16-byte IP string at offset 8.
                             int scaleID = BitConverter.ToInt16(buffer, 6);
-                            string szIP = System.Text.Encoding.Default.GetString(buffer, 8, 16);
+                            string szIP = Encoding.Default.GetString(buffer, 8, 16);
                             // If the 16 bytes hold no '\0', IndexOf returns -1 and Remove throws.
                             // The catch below then logs a warning and moves on to the next scale.
                             szIP = szIP.Remove(szIP.IndexOf('\0'));
@@ -121,7 +121,7 @@ namespace DralaRex.ServerManager
                         }
                         catch (Exception ex)
                         {
-                            MT.Framework.LogManager.MTLogger.WriteLog("Prepare DNS Send Data Error " + info.ScaleID + ":" + info.ScaleIP,ex,LogLevel.Warning);
+                            MTLogger.WriteLog("Prepare DNS Send Data Error " + info.ScaleID + ":" + info.ScaleIP,ex,LogLevel.Warning);
                         }
                     }
                 }
